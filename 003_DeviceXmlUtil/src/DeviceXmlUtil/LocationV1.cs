@@ -1,0 +1,6 @@
+namespace DeviceXmlUtil
+{
+    public class LocationV1
+    {
+    }
+}

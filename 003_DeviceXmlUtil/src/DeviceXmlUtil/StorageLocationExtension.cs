@@ -1,0 +1,9 @@
+namespace DeviceXmlUtil
+{
+    public class StorageLocationExtension
+    {
+        public string MTPId { get; set; }
+
+        public string UMSId { get; set; }
+    }
+}
