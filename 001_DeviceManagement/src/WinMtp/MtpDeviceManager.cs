@@ -1,5 +1,6 @@
 using DeviceManagement.Fit;
 using DeviceManagement.Mtp;
+using DeviceManagement.Mtp.Util;
 using DeviceManagement.WinMtp.ComWrappers;
 using DeviceManagement.WinMtp.Music;
 using DeviceManagement.WinMtp.Util;

@@ -36,6 +36,8 @@ namespace DeviceManagement.WinMtp.ComWrappers
 
       public event Action Disposed;
 
+      public uint? ObjectId => GetCreatedObjectId();
+
       /// <summary>
       /// Null when the stream has no name or Stat or parsing throws.
       /// </summary>

@@ -1,0 +1,13 @@
+namespace DeviceManagement
+{
+    public enum DeviceType
+    {
+        AntStick,
+        SdCard,
+        FlashDrive,
+        UMS,
+        MTP,
+        GarminMode,
+        Virtual
+    }
+}

@@ -1,0 +1,7 @@
+namespace DeviceManagement.Fit
+{
+    public enum FitDataType
+    {
+        Device
+    }
+}

@@ -1,0 +1,6 @@
+namespace DeviceManagement
+{
+    public interface IGarminModeDeviceManager : IDeviceManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace DeviceManagement.Mtp.Music
+{
+    public interface IPlaylist : IMediaItem
+    {
+    }
+}

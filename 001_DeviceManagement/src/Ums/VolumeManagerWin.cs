@@ -1,0 +1,9 @@
+namespace DeviceManagement.Ums
+{
+    internal sealed class VolumeManagerWin : VolumeManager
+    {
+        public VolumeManagerWin(UmsDevice device) : base(device)
+        {
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+
+namespace DeviceManagement.Util
+{
+    /// <summary>
+    /// Reads and writes the inner stream; disposing it disposes the inner stream first, then the
+    /// others in the order given.
+    /// </summary>
+    internal sealed class DisposeStreamWrapper : Stream
+    {
+        private readonly Stream _inner;
+        private readonly IDisposable[] _others;
+        private bool _disposed;
+
+        public DisposeStreamWrapper(Stream inner, params IDisposable[] others)
+        {
+            _inner = inner;
+            _others = others;
+        }
+
+        public override bool CanRead => _inner.CanRead;
+        public override bool CanSeek => _inner.CanSeek;
+        public override bool CanWrite => _inner.CanWrite;
+        public override long Length => _inner.Length;
+
+        public override long Position
+        {
+            get => _inner.Position;
+            set => _inner.Position = value;
+        }
+
+        public override void Flush() => _inner.Flush();
+        public override int Read(byte[] buffer, int offset, int count) => _inner.Read(buffer, offset, count);
+        public override long Seek(long offset, SeekOrigin origin) => _inner.Seek(offset, origin);
+        public override void SetLength(long value) => _inner.SetLength(value);
+        public override void Write(byte[] buffer, int offset, int count) => _inner.Write(buffer, offset, count);
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && !_disposed)
+            {
+                _disposed = true;
+                _inner.Dispose();
+                foreach (var other in _others)
+                {
+                    other.Dispose();
+                }
+            }
+
+            base.Dispose(disposing);
+        }
+    }
+}
