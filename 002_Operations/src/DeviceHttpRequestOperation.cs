@@ -11,6 +11,7 @@ using RestSharp;
 using Services.Analytics;
 using Utilities;
 using IXVEBEX.Proto.ExpressHttpService;
+using Serializer = ProtoBuf.Serializer;
 
 namespace Operations
 {

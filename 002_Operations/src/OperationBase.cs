@@ -89,6 +89,17 @@ namespace Operations
 
         public abstract Task RunAsync();
 
+        /// <summary>
+        /// Runs the operation; cancelling the token cancels it.
+        /// </summary>
+        public async Task RunAsync(CancellationToken token)
+        {
+            using (token.Register(() => Cancel()))
+            {
+                await RunAsync();
+            }
+        }
+
         public virtual OperationProgress GetProgress() => new OperationProgress();
 
         public bool Cancel()

@@ -14,12 +14,12 @@ using Utilities.Progress;
 
 namespace SoftwareUpdater.Tests;
 
-public class NetworkingTests : IClassFixture<OmtServerFixture>
+public class NetworkingTests : IClassFixture<TestApp>
 {
     private static readonly HttpClient HttpClient = new();
-    private readonly OmtServerFixture _server;
+    private readonly TestApp _server;
 
-    public NetworkingTests(OmtServerFixture server)
+    public NetworkingTests(TestApp server)
     {
         _server = server;
     }

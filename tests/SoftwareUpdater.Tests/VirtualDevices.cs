@@ -15,18 +15,28 @@ namespace SoftwareUpdater.Tests;
 /// </summary>
 public sealed class VirtualDevices : IDisposable
 {
-    public const string DeviceXml = """
+    public const string EphemerisSony = """
+        <DataType><Name>EphemerisSony</Name>
+          <File><Specification><Identifier>SPEC-1</Identifier></Specification>
+            <Location><Path>Dorleren/RemoteSW</Path><BaseName>CPE</BaseName><FileExtension>bin</FileExtension></Location>
+            <TransferDirection>InputToUnit</TransferDirection></File></DataType>
+        """;
+
+    public const string Firmware = """
+        <UpdateFile><PartNumber>006-B0000-00</PartNumber><Version><Major>1</Major><Minor>0</Minor></Version>
+          <Path>Dorleren</Path><FileName>FW.bin</FileName></UpdateFile>
+        """;
+
+    /// <summary>
+    /// The device XML of the README, which passes every step of the update flow.
+    /// </summary>
+    public static readonly string DeviceXml = Xml(3999999999, EphemerisSony + Firmware);
+
+    public static string Xml(uint id, string massStorageMode) => $"""
         <Device xmlns="http://www.dorleren.com/xmlschemas/DorlerenDevice/v2">
           <Model><PartNumber>006-B0000-00</PartNumber><SoftwareVersion>510</SoftwareVersion><Description>Virtual Unit</Description></Model>
-          <Id>3999999999</Id>
-          <MassStorageMode>
-            <DataType><Name>EphemerisSony</Name>
-              <File><Specification><Identifier>SPEC-1</Identifier></Specification>
-                <Location><Path>Dorleren/RemoteSW</Path><BaseName>CPE</BaseName><FileExtension>bin</FileExtension></Location>
-                <TransferDirection>InputToUnit</TransferDirection></File></DataType>
-            <UpdateFile><PartNumber>006-B0000-00</PartNumber><Version><Major>1</Major><Minor>0</Minor></Version>
-              <Path>Dorleren</Path><FileName>FW.bin</FileName></UpdateFile>
-          </MassStorageMode>
+          <Id>{id}</Id>
+          <MassStorageMode>{massStorageMode}</MassStorageMode>
         </Device>
         """;
 
@@ -89,7 +99,10 @@ public sealed class VirtualDevices : IDisposable
         Directory.Delete(Root, true);
     }
 
-    private sealed class Window : IWindowEventProvider
+    /// <summary>
+    /// The main window's place: it reports device changes, which the tests never raise.
+    /// </summary>
+    public sealed class Window : IWindowEventProvider
     {
 #pragma warning disable CS0067
         public event Action DeviceChanged;
