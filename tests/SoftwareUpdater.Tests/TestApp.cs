@@ -11,6 +11,7 @@ using Networking.DownloadManager;
 using Operations;
 using Operations.Ephemeris;
 using Services;
+using SoftwareUpdater.Core.Operations;
 using Stubs;
 
 namespace SoftwareUpdater.Tests;
@@ -45,6 +46,7 @@ public sealed class TestApp : IDisposable
         builder.RegisterType<DeviceService>().As<IDeviceService>().SingleInstance();
         builder.RegisterType<DownloadManager>().As<IDownloadManager>();
         builder.RegisterAssemblyTypes(typeof(EphemerisUpdateOperation).Assembly).AssignableTo<OperationBase>();
+        builder.RegisterAssemblyTypes(typeof(SoftwareUpdateOperation).Assembly).AssignableTo<OperationBase>();
         builder.RegisterInstance(new VirtualDevices.Window()).As<IWindowEventProvider>();
         configure(builder);
         Container = builder.Build();
