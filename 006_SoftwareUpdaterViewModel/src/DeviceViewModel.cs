@@ -97,6 +97,7 @@ namespace SoftwareUpdater.ViewModel
         private readonly EphemerisUpdateOperation.Factory _ephemerisUpdateOperationFactory;
         private readonly DeviceHttpRequestOperation.Factory _deviceHttpRequestOperationFactory;
         private readonly IUnitService _unitService;
+        private static readonly HttpClient HttpClient = new HttpClient();
 
         public IDevice Device { get; }
 
@@ -198,15 +199,16 @@ namespace SoftwareUpdater.ViewModel
                 {
                     DeviceName = xmlDevice.Model.Description;
                 }
-                var unitDisplayInfo = await _unitService.GetUnitDisplayInfoAsync();
+                var unitDisplayInfo = await _unitService.GetUnitDisplayInfoAsync(xmlDevice.Model.PartNumber);
 
                 var graphicUrl = unitDisplayInfo?.GraphicUrl;
 
                 if (graphicUrl != null)
                 {
                     using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, graphicUrl))
+                    using (var response = await HttpClient.SendAsync(requestMessage))
                     {
-
+                        DeviceImage = await response.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
                     }
                 }
             }
@@ -234,7 +236,7 @@ namespace SoftwareUpdater.ViewModel
                 await ephemerisOp.RunAsync(token);
             }
 
-            var deviceHttpOp = _deviceHttpRequestOperationFactory(Device);
+            var deviceHttpOp = _deviceHttpRequestOperationFactory(Device, DeviceHttpRequestOperation.Update.Ephemeris);
             var canRunDeviceHttpOp = await deviceHttpOp.CanRunAsync();
             if (canRunDeviceHttpOp)
             {

@@ -12,6 +12,8 @@ using Operations;
 using Operations.Ephemeris;
 using Services;
 using SoftwareUpdater.Core.Operations;
+using SoftwareUpdater.ViewModel;
+using SoftwareUpdater.ViewModel.Services;
 using Stubs;
 
 namespace SoftwareUpdater.Tests;
@@ -47,7 +49,11 @@ public sealed class TestApp : IDisposable
         builder.RegisterType<DownloadManager>().As<IDownloadManager>();
         builder.RegisterAssemblyTypes(typeof(EphemerisUpdateOperation).Assembly).AssignableTo<OperationBase>();
         builder.RegisterAssemblyTypes(typeof(SoftwareUpdateOperation).Assembly).AssignableTo<OperationBase>();
+        builder.RegisterAssemblyTypes(typeof(MainWindowViewModel).Assembly).AssignableTo<ViewModelBase>();
+        builder.RegisterType<MainWindowViewModel>().SingleInstance();
         builder.RegisterInstance(new VirtualDevices.Window()).As<IWindowEventProvider>();
+        builder.RegisterInstance(new Navigation()).As<INavigationService>();
+        builder.RegisterInstance(new ApplicationMetadata("1.6.0+7927883")).As<IApplicationMetadata>();
         configure(builder);
         Container = builder.Build();
     }
@@ -85,6 +91,18 @@ public sealed class TestApp : IDisposable
         return (await connected).Device;
     }
 
+    /// <summary>
+    /// Waits until the condition holds, for at most 20 seconds.
+    /// </summary>
+    public static async Task Eventually(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 50)
+        {
+            Assert.True(waited < 20_000, "The condition did not come true in time.");
+            await Task.Delay(50);
+        }
+    }
+
     public void Dispose()
     {
         Container.Dispose();
@@ -92,5 +110,13 @@ public sealed class TestApp : IDisposable
         Environment.SetEnvironmentVariable("SOFTWAREUPDATER_BASE_URL", _previousBaseUrl);
         Directory.Delete(DataFolder, true);
         Devices.Dispose();
+    }
+
+    /// <summary>
+    /// The navigation service's place: no window opens, every dialog answers true.
+    /// </summary>
+    private sealed class Navigation : INavigationService
+    {
+        public bool? ShowModal<TViewModel>() where TViewModel : DialogViewModelBase => true;
     }
 }

@@ -1,0 +1,7 @@
+namespace SoftwareUpdater.ViewModel
+{
+    public interface IApplicationMetadata
+    {
+        string Version { get; }
+    }
+}
