@@ -10,6 +10,7 @@ using Networking.Omt.Dto.SoftwareUpdateService;
 using Operations;
 using Services.Analytics;
 using SoftwareUpdater.Core.Models;
+using SoftwareUpdater.Core.Settings;
 using Utilities.Progress;
 
 namespace SoftwareUpdater.Core.Operations
@@ -60,8 +61,7 @@ namespace SoftwareUpdater.Core.Operations
 
         private async Task<SoftwareUpdateStatus> InstallAsync(SoftwareUpdate update)
         {
-            var localPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dorleren",
-                Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName), "downloads", update.Md5);
+            var localPath = Path.Combine(AppSettings.DataFolder, "downloads", update.Md5);
             try
             {
                 var downloadable = new Downloadable(new Uri(update.Url), update.Size, update.Md5, localPath, new ProgressReporter(update.Size));

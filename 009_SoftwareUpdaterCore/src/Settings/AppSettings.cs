@@ -18,11 +18,15 @@ namespace SoftwareUpdater.Core.Settings
 
         public bool AutoUpdate { get; set; }
 
-        private static string FilePath => Path.Combine(
+        /// <summary>
+        /// The program's folder under LocalApplicationData.
+        /// </summary>
+        internal static string DataFolder => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Dorleren",
-            Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName),
-            "settings.json");
+            Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName));
+
+        private static string FilePath => Path.Combine(DataFolder, "settings.json");
 
         public static AppSettings Get()
         {

@@ -20,7 +20,7 @@ namespace DeviceManagement.Ant
 
     public class AntFSDevice : Device, IAntDevice
     {
-        public AntFSDevice(string id, uint unitId) : base(id, DeviceType.AntStick)
+        public AntFSDevice(string id, DeviceType deviceType, uint unitId) : base(id, deviceType)
         {
             UnitId = unitId;
         }
@@ -32,7 +32,7 @@ namespace DeviceManagement.Ant
 
     public class AntGarminModeDevice : Device, IAntDevice
     {
-        public AntGarminModeDevice(string id, uint unitId) : base(id, DeviceType.AntStick)
+        public AntGarminModeDevice(string id, DeviceType deviceType, uint unitId) : base(id, deviceType)
         {
             UnitId = unitId;
         }
