@@ -11,5 +11,5 @@ public static class LoggerExtensions
         return logger.BeginScope($"{_rnd.Next(0, 65535):X4}");
     }
 
-    private static readonly Random _rnd = new();
+    private static readonly Random _rnd = Random.Shared;
 }

@@ -27,7 +27,7 @@ namespace SoftwareUpdater
     public partial class App
     {
         private const string AppInsightsKey = "YOUR-APPINSIGHTS-INSTRUMENTATION-KEY";
-        private static readonly Uri DefaultAppUpdateUrl = new Uri("http://download.dorleren.example/omt/softwareupdatetool/pc");
+        private static readonly Uri DefaultAppUpdateUrl = new Uri("https://download.dorleren.example/omt/softwareupdatetool/pc");
 
         public App()
         {

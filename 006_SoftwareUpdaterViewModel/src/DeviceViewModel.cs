@@ -317,10 +317,10 @@ namespace SoftwareUpdater.ViewModel
 
                 await softwareUpdatesOperation.RunAsync(token);
 
-                if (softwareUpdatesOperation.Status == OperationStatus.Succeeded)
+                // The per-item statuses are shown whenever the operation returned them, also when it
+                // did not succeed; only an operation that threw has none.
+                if (softwareUpdatesOperation.Exception == null)
                 {
-                    // Inside this branch the operation has succeeded, so this always yields
-                    // UpdateComplete.
                     Status = softwareUpdatesOperation.Status == OperationStatus.Succeeded
                         ? TopLevelStatus.UpdateComplete
                         : TopLevelStatus.UpdateFailed;

@@ -18,7 +18,7 @@ namespace Networking;
 public class NetworkingModule : Module
 {
     private const string BaseUrlVariable = "SOFTWAREUPDATER_BASE_URL";
-    private const string DefaultBaseUrl = "http://download.dorleren.example/";
+    private const string DefaultBaseUrl = "https://download.dorleren.example/";
 
     private readonly Guid _installationId;
     private readonly Guid _requestId;
