@@ -47,7 +47,8 @@ namespace Operations
             _device = device;
             _update = update;
             // When no factory is given, every base URL gets a new RestClient; passing a factory
-            // lets calls be redirected without touching the network.
+            // lets calls be redirected without touching the network. Each request disposes the
+            // client it was given.
             _restClientFactory = restClientFactory ?? (i => new RestClient(i));
         }
 
@@ -95,7 +96,7 @@ namespace Operations
             {
                 try
                 {
-                    IRestClient restClient = GetRestClient(rawResourceRequest);
+                    using IRestClient restClient = GetRestClient(rawResourceRequest);
                     RestRequest restRequest = GetRestRequest(rawResourceRequest);
 
                     RestResponse restResponse = await restClient.ExecuteAsync(restRequest);

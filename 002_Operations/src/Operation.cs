@@ -19,10 +19,13 @@ namespace Operations
         public override async Task RunAsync()
         {
             // Ids are never removed from this shared set, so a given instance can start only once
-            // for the life of the process.
-            if (!OperationIds.Add(Id))
+            // for the life of the process. The set is shared by every thread, hence the lock.
+            lock (OperationIds)
             {
-                throw new InvalidOperationException("Cannot run an operation more than once.");
+                if (!OperationIds.Add(Id))
+                {
+                    throw new InvalidOperationException("Cannot run an operation more than once.");
+                }
             }
 
             Logger.LogInformation($"Operation {Id}: {Name}");
@@ -44,10 +47,15 @@ namespace Operations
                         : OperationStatus.Completed;
                 }
             }
+            catch (OperationCanceledException) when (CancellationToken.IsCancellationRequested)
+            {
+                // ExecuteAsync observed the cancellation by throwing, as the token's users do.
+                Status = OperationStatus.Cancelled;
+            }
             catch (Exception e)
             {
-                // Any exception is stored rather than rethrown; callers read Status and Exception
-                // after Completion.
+                // Any other exception is stored rather than rethrown; callers read Status and
+                // Exception after Completion.
                 Status = OperationStatus.Faulted;
                 Exception = e;
             }
@@ -80,9 +88,12 @@ namespace Operations
         /// <inheritdoc />
         public override async Task RunAsync()
         {
-            if (!OperationIds.Add(Id))
+            lock (OperationIds)
             {
-                throw new InvalidOperationException("Cannot run an operation more than once.");
+                if (!OperationIds.Add(Id))
+                {
+                    throw new InvalidOperationException("Cannot run an operation more than once.");
+                }
             }
 
             Logger.LogInformation($"Operation {Id}: {Name}");
@@ -102,6 +113,10 @@ namespace Operations
                         ? OperationStatus.Cancelled
                         : OperationStatus.Completed;
                 }
+            }
+            catch (OperationCanceledException) when (CancellationToken.IsCancellationRequested)
+            {
+                Status = OperationStatus.Cancelled;
             }
             catch (Exception e)
             {

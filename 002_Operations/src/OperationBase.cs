@@ -10,8 +10,8 @@ namespace Operations
     public abstract class OperationBase
     {
         /// <summary>
-        /// Static and shared by every operation type; HashSet is not thread-safe, so concurrent
-        /// RunAsync calls share it without a lock.
+        /// Static and shared by every operation type; HashSet is not thread-safe, so RunAsync
+        /// locks it.
         /// </summary>
         protected static readonly HashSet<Guid> OperationIds = new HashSet<Guid>();
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();

@@ -132,6 +132,18 @@ public class OperationsTests
         cts.Cancel();
         await run;
         Assert.Equal(OperationStatus.Cancelled, cancelled.Status);
+
+        TestOperation throwsOnCancel = null;
+        throwsOnCancel = new TestOperation(async () =>
+        {
+            await Task.Delay(Timeout.Infinite, throwsOnCancel.CancellationToken);
+            return 1;
+        });
+        var throwingRun = throwsOnCancel.RunAsync();
+        throwsOnCancel.Cancel();
+        await throwingRun;
+        Assert.Equal(OperationStatus.Cancelled, throwsOnCancel.Status);
+        Assert.Null(throwsOnCancel.Exception);
     }
 
     private sealed class TestOperation(Func<Task<int>> execute)

@@ -134,11 +134,10 @@ namespace Operations.Backdate
                 // or the totals will not match.
                 foreach (var map in getInstalledUpdatesResponse.Maps)
                 {
-                    // Single throws when zero or several options match, unless InstallOptions is
-                    // null.
+                    // The first matching option is taken; none gives null, and the map is skipped.
                     var preferredInstallOption = !string.IsNullOrEmpty(_request.MapName)
-                        ? map.InstallOptions?.Single(i => i.DisplayName == _request.MapName)
-                        : map.InstallOptions?.Single(i => i.IsPreferred);
+                        ? map.InstallOptions?.FirstOrDefault(i => i.DisplayName == _request.MapName)
+                        : map.InstallOptions?.FirstOrDefault(i => i.IsPreferred);
 
                     if (preferredInstallOption is null || map.DownloadHosts is null)
                     {
@@ -168,8 +167,8 @@ namespace Operations.Backdate
                 foreach (var map in getInstalledUpdatesResponse.Maps)
                 {
                     var preferredInstallOption = !string.IsNullOrEmpty(_request.MapName)
-                        ? map.InstallOptions?.Single(i => i.DisplayName == _request.MapName)
-                        : map.InstallOptions?.Single(i => i.IsPreferred);
+                        ? map.InstallOptions?.FirstOrDefault(i => i.DisplayName == _request.MapName)
+                        : map.InstallOptions?.FirstOrDefault(i => i.IsPreferred);
 
                     if (preferredInstallOption is null || map.DownloadHosts is null)
                     {

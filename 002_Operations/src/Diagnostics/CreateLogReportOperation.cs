@@ -246,7 +246,19 @@ namespace Operations.Diagnostics
 
         private async Task AddConnectedDevicesAsync(ZipArchive zip)
         {
-            foreach (var message in await _deviceService.GetDevicesAsync())
+            // A failure to list the devices is logged like any other step's, and the report goes on.
+            IEnumerable<DeviceManagement.Messages.DeviceConnectedMessage> messages;
+            try
+            {
+                messages = await _deviceService.GetDevicesAsync();
+            }
+            catch (Exception e)
+            {
+                Logger.LogWarning(e, nameof(AddConnectedDevicesAsync));
+                return;
+            }
+
+            foreach (var message in messages)
             {
                 var device = message.Device;
 

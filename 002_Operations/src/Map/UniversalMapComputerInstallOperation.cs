@@ -297,7 +297,7 @@ public sealed class UniversalMapComputerInstallOperation : Operation
             string safeInstallDir = baseCampInstallDir!.Replace("\"", string.Empty);
             string safeLocale = new string((locale ?? string.Empty).Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '_').ToArray());
 
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo =
                 {
@@ -305,7 +305,8 @@ public sealed class UniversalMapComputerInstallOperation : Operation
                     WorkingDirectory = Drive,
                     Arguments = "/i \"" + safeMsiPath + "\" TARGETDIR=\"" + safeInstallDir + "\" /passive LANG=" + safeLocale + " ALLUSERS=1",
                     Verb = "runas",
-                    UseShellExecute = false
+                    // The runas verb, which asks for elevation, is honoured only through the shell.
+                    UseShellExecute = true
                 },
                 EnableRaisingEvents = true
             };

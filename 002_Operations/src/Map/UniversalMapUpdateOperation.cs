@@ -55,6 +55,10 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
     private readonly FileCleanupRule[] _cleanupRules;
     private readonly Dictionary<MapInstallIdentifier, ActivateUpdatesResponse> _unlocks = new();
 
+    /// <summary>
+    /// Downloads, transfers and the disconnect handler add to it from different threads, so every
+    /// change, and the check the transfers make, takes its lock.
+    /// </summary>
     private Result TheResult { get; } = new Result();
     
     /// <summary>
@@ -222,7 +226,7 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
             {
                 var spaceError = new Error("Not enough space for Universal Map download/transfer.");
                 spaceError.WithMetadata(JObject.FromObject(spaceReq).ToObject<Dictionary<string, object>>());
-                TheResult.WithError(spaceError);
+                lock (TheResult) TheResult.WithError(spaceError);
 
                 // On a space failure nothing was attempted, so every requested map with an action
                 // is reported as failed.
@@ -244,7 +248,7 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
                 try
                 {
                     await UninstallMapFilesAsync(map);
-                    TheResult.WithSuccess(new MapSuccess(map));
+                    lock (TheResult) TheResult.WithSuccess(new MapSuccess(map));
                 }
                 catch (Exception ex)
                 {
@@ -429,9 +433,13 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
             };
 
             // This method runs once per transferred part and again on low space. Files already
-            // removed at this location are skipped, so each is deleted only once.
-            if (TheResult.HasSuccess<UninstallFileSuccess>(i => i.File == ftr
-                && i.StorageLocation == storageLocation))
+            // removed at this location are skipped, so each is deleted only once. TheResult is
+            // locked because downloads add to it on another thread meanwhile.
+            bool alreadyRemoved;
+            lock (TheResult)
+                alreadyRemoved = TheResult.HasSuccess<UninstallFileSuccess>(i => i.File == ftr
+                    && i.StorageLocation == storageLocation);
+            if (alreadyRemoved)
                 continue;
 
             // For card targets, the internal copy of the file is deleted as well, before the card
@@ -441,11 +449,11 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
                 try
                 {
                     await _deviceManager.DeleteAsync(ftr.FileName, StorageLocation.Internal);
-                    TheResult.WithSuccess(new UninstallFileSuccess(map, ftr, StorageLocation.Internal));
+                    lock (TheResult) TheResult.WithSuccess(new UninstallFileSuccess(map, ftr, StorageLocation.Internal));
                 }
                 catch (Exception ex)
                 {
-                    TheResult.WithError(new UninstallFileError(ex, map, ftr, StorageLocation.Internal));
+                    lock (TheResult) TheResult.WithError(new UninstallFileError(ex, map, ftr, StorageLocation.Internal));
                     // A failed delete cancels the whole map, so its remaining parts are skipped,
                     // and the exception reaches the caller.
                     map.Cancel();
@@ -456,11 +464,11 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
             try
             {
                 await _deviceManager.DeleteAsync(ftr.FileName, storageLocation);
-                TheResult.WithSuccess(new UninstallFileSuccess(map, ftr, storageLocation));
+                lock (TheResult) TheResult.WithSuccess(new UninstallFileSuccess(map, ftr, storageLocation));
             }
             catch (Exception ex)
             {
-                TheResult.WithError(new UninstallFileError(ex, map, ftr, storageLocation));
+                lock (TheResult) TheResult.WithError(new UninstallFileError(ex, map, ftr, storageLocation));
                 map.Cancel();
                 throw;
             }
@@ -516,14 +524,14 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
                     await _downloadManager.DownloadFileAsync(downloadable, token);
                 }, cts.Token);
 
-                TheResult.WithSuccess(new DownloadFileSuccess(mapFile));
+                lock (TheResult) TheResult.WithSuccess(new DownloadFileSuccess(mapFile));
                 // Only parts that downloaded successfully are handed over.
                 await coll.AddAsync((mapFile, fileLock));
             }
             catch (Exception ex)
             {
                 fileLock.Dispose();
-                TheResult.WithError(new DownloadFileError(ex, mapFile));
+                lock (TheResult) TheResult.WithError(new DownloadFileError(ex, mapFile));
                 // A failed part cancels its map, so that map's other parts are skipped in both
                 // loops.
                 mapFile.Map.Cancel();
@@ -562,12 +570,12 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
 
                         // Up to 4 attempts. The first success is stored for WriteUnlocksAsync.
                         var response = await retryPolicy.ExecuteAsync(_ => _universalMaps.ActivateAsync(request), cts.Token);
-                        TheResult.WithSuccess(new UnlockSuccess(mapFile.Map));
+                        lock (TheResult) TheResult.WithSuccess(new UnlockSuccess(mapFile.Map));
                         _unlocks[id] = response;
                     }
                     catch (Exception ex)
                     {
-                        TheResult.WithError(new UnlockError(ex, mapFile.Map));
+                        lock (TheResult) TheResult.WithError(new UnlockError(ex, mapFile.Map));
                         mapFile.Map.Cancel();
                         continue;
                     }
@@ -632,11 +640,11 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
                         await inStream.CopyToAsync(outStream, token, mapFile.TransferProgress);
                     }, cts.Token);
 
-                    TheResult.WithSuccess(new TransferFileSuccess(mapFile));
+                    lock (TheResult) TheResult.WithSuccess(new TransferFileSuccess(mapFile));
                 }
                 catch (Exception ex)
                 {
-                    TheResult.WithError(new TransferFileError(ex, mapFile));
+                    lock (TheResult) TheResult.WithError(new TransferFileError(ex, mapFile));
                     mapFile.Map.Cancel();
                 }
             }
@@ -672,20 +680,20 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
                     foreach (var unlock in activationResponse.Unlocks)
                     {
                         await _deviceManager.WriteBytes(unlock.FileName, unlock.Gma, StorageLocation.Internal);
-                        TheResult.WithSuccess(new TransferUnlockSuccess(map,
+                        lock (TheResult) TheResult.WithSuccess(new TransferUnlockSuccess(map,
                             StorageLocation.Internal,
                             unlock.FileName));
                     }
                 }, cts.Token);
 
-                TheResult.WithSuccess(new UnlockSuccess(map));
+                lock (TheResult) TheResult.WithSuccess(new UnlockSuccess(map));
                 // MapSuccess is added only here. A map counts as succeeded only after its unlock
                 // files are on the device.
-                TheResult.WithSuccess(new MapSuccess(map));
+                lock (TheResult) TheResult.WithSuccess(new MapSuccess(map));
             }
             catch (Exception ex)
             {
-                TheResult.WithError(new UnlockError(ex, map));
+                lock (TheResult) TheResult.WithError(new UnlockError(ex, map));
                 map.Cancel();
             }
         }
@@ -725,16 +733,21 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
         }
 
         // The second pass may also delete files this run still needs. It first waits for each
-        // file's writer lock, so a file still queued for transfer is not deleted under it.
+        // file's writer lock, so a file still queued for transfer is not deleted under it, and
+        // releases the lock once the file is gone. The part's own download file is skipped: its
+        // caller holds that lock.
         foreach (var destinationFileInfo in destinationDirInfo
             .EnumerateFiles()
+            .Where(i => i.FullName != mapFile.DownloadPath)
             .OrderByDescending(i => i.LastAccessTime))
         {
             try
             {
                 Logger.LogInformation($"{nameof(FreeSpaceForDownloadAsync)}: Deleting {destinationFileInfo.FullName}");
-                await FileLocker.WriterLockAsync(destinationFileInfo.FullName, token);
-                destinationFileInfo.Delete();
+                using (await FileLocker.WriterLockAsync(destinationFileInfo.FullName, token))
+                {
+                    destinationFileInfo.Delete();
+                }
             }
             catch (Exception ex)
             {
@@ -755,7 +768,7 @@ public sealed class UniversalMapUpdateOperation : Operation<UniversalMapUpdateOp
         if (!ReferenceEquals(msg.Device, _device))
             return;
 
-        TheResult.WithError($"{DateTime.UtcNow} - Device Disconnected");
+        lock (TheResult) TheResult.WithError($"{DateTime.UtcNow} - Device Disconnected");
         Status = OperationStatus.DeviceDisconnected;
         // Both download and transfer loops watch the linked token, so cancelling here stops them.
         ForceCancel();

@@ -46,8 +46,8 @@ public class MacDriveFormatter(ILogger<MacDriveFormatter> logger) : IDriveFormat
             string output = await process.StandardOutput.ReadToEndAsync();
             error = await process.StandardError.ReadToEndAsync();
             process.WaitForExit();
-            // Returns true once diskutil exits, whatever its exit code or output.
-            return true;
+            // Only a zero exit code means diskutil erased the volume.
+            return process.ExitCode == 0;
         }
         catch (Exception ex)
         {

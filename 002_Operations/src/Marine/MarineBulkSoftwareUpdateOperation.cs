@@ -117,8 +117,11 @@ public class MarineBulkSoftwareUpdateOperation : Operation
         }
         
         // Formatting happens only after the download completed and passed its size and hash check,
-        // so a failed download leaves the drive untouched.
-        await _driveFormatter.FormatDriveAsync(_targetDrive);
+        // so a failed download leaves the drive untouched. A failed format stops the update.
+        if (!await _driveFormatter.FormatDriveAsync(_targetDrive))
+        {
+            throw new OperationException("Unable to format " + _targetDrive.Name);
+        }
 
         // Restore any files we want to persist, DorlerenDevice.xml for example.
         if (gdxmlBytes != null)

@@ -205,8 +205,9 @@ public class MarineChartSubscriptionUpdateOperation : Operation, IDisposable
 
         // Download manifest.db, for new install or all other files in manifest
         var csds = await _marineSubscriptionService.GetChartSubscriptionDownloadInfo(_chart);
-        // Used when no tiles are recorded yet, so the whole chart set plus the manifest must fit.
-        return csds.CompressedFileDownloadInfos.Sum(x => x.TotalUncompressedFileSize) + csds.ManifestFileDownloadInfo.FileSize;
+        // Used when no tiles are recorded yet, so the whole chart set plus the manifest must fit,
+        // beside the database reserve.
+        return space + csds.CompressedFileDownloadInfos.Sum(x => x.TotalUncompressedFileSize) + csds.ManifestFileDownloadInfo.FileSize;
     }
 
     private async Task RunUpdateAsync()
@@ -426,17 +427,18 @@ public class MarineChartSubscriptionUpdateOperation : Operation, IDisposable
                     }
                 }
 
-                // Retries IOException up to 5 times, 5 seconds apart. Each attempt reopens the
-                // entry, truncates the file and takes a new progress reporter.
+                // Retries IOException up to 5 times, 5 seconds apart, until the operation is
+                // cancelled. Each attempt reopens the entry, truncates the file and takes a new
+                // progress reporter.
                 Policy.Handle<IOException>()
                     .WaitAndRetry(5, _ => TimeSpan.FromSeconds(5))
-                    .Execute(() =>
+                    .Execute(_ =>
                     {
                         using var entryStream = zaEntry.Open();
                         using var fileStream = _driveInfo.FileSystem.File.Create(extractFilePath);
-                        entryStream.CopyTo(fileStream, CancellationToken.None, _progress?.GetProgressReporter(zaEntry.Length, _transferContext!));
+                        entryStream.CopyTo(fileStream, CancellationToken, _progress?.GetProgressReporter(zaEntry.Length, _transferContext!));
                         _analyticsInfo!.LastSuccessfulFileExtracted = extractFilePath;
-                    }); //need to recreate the progress reporter on retry, so this is in retry loop.
+                    }, CancellationToken); //need to recreate the progress reporter on retry, so this is in retry loop.
 
                 //Add the new map tile to db
                 _dbContext.Add(mapTile);

@@ -5,6 +5,7 @@ namespace Operations.Marine;
 
 /// <summary>
 /// Only removable drives are formatted; any other type returns false without starting a process.
+/// Returns true only when format exits with code 0.
 /// </summary>
 public class WindowsDriveFormatter : IDriveFormatter
 {
@@ -19,12 +20,13 @@ public class WindowsDriveFormatter : IDriveFormatter
         // skips the confirmation prompt.
         ProcessStartInfo processStart = new ProcessStartInfo("format.com", $"{drive.Name.Substring(0, 2)} /Q /Y")
         {
-            UseShellExecute = false,
+            // The runas verb, which asks for elevation, is honoured only through the shell.
+            UseShellExecute = true,
             CreateNoWindow = true,
             Verb = "runas"
         };
 
-        var p = new Process();
+        using var p = new Process();
         var tcs = new TaskCompletionSource<bool>();
         p.StartInfo = processStart;
         p.EnableRaisingEvents = true;
@@ -37,6 +39,6 @@ public class WindowsDriveFormatter : IDriveFormatter
         p.Exited += exitedHandler;
         p.Start();
         await tcs.Task;
-        return true;
+        return p.ExitCode == 0;
     }
 }

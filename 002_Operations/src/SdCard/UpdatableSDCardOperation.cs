@@ -148,9 +148,9 @@ namespace Operations.SdCard
 
         private async Task TransferAsync(AsyncCollection<File> files, EmbeddedUnlock[] unlocks, IVolumeManager volMgr)
         {
-            while (await files.OutputAvailableAsync())
+            while (await files.OutputAvailableAsync(CancellationToken))
             {
-                var file = await files.TakeAsync();
+                var file = await files.TakeAsync(CancellationToken);
                 var deliverable = file.DeliverableOptions.Single(i => i.Type == UrlType.Dorleren);
                 var localPath = GetDeliverableLocalPath(deliverable);
 

@@ -196,7 +196,7 @@ public sealed partial class GeminiMapUpdateOperation : Operation
 
                             await _downloadManager.DownloadFileAsync(downloadable, token);
 
-                            TheResult.WithSuccess("Downloaded " + content.GetPartNumber());
+                            lock (TheResult) TheResult.WithSuccess("Downloaded " + content.GetPartNumber());
                         },
                         CancellationToken);
             }
@@ -208,7 +208,7 @@ public sealed partial class GeminiMapUpdateOperation : Operation
             }
             catch (Exception exception)
             {
-                TheResult.WithError(new ExceptionalError("Download Failed " + content.GetPartNumber(), exception));
+                lock (TheResult) TheResult.WithError(new ExceptionalError("Download Failed " + content.GetPartNumber(), exception));
                 // One failed file fails the whole operation, so the remaining downloads and writes
                 // are cancelled.
                 ForceCancel();
@@ -229,7 +229,7 @@ public sealed partial class GeminiMapUpdateOperation : Operation
         // Disconnect messages for other devices are ignored.
         if (msg.Device == _device)
         {
-            TheResult.WithError(string.Format("{0} - Device Disconnected", DateTime.UtcNow));
+            lock (TheResult) TheResult.WithError(string.Format("{0} - Device Disconnected", DateTime.UtcNow));
             Status = OperationStatus.DeviceDisconnected;
             ForceCancel();
         }
