@@ -85,12 +85,13 @@ namespace DeviceManagement
         public bool SpecialRemountMode { get; set; } = false;
 
         /// <summary>
-        /// Stops only the platform watcher. Managers are removed before disposal, so the dictionary
-        /// is never changed while it is being walked.
+        /// Stops the platform and virtual watchers. Managers are removed before disposal, so the
+        /// dictionary is never changed while it is being walked.
         /// </summary>
         public void Dispose()
         {
             _deviceWatcher.Stop();
+            _virtualDeviceWatcher.Stop();
             foreach (var device in _deviceManagers.Keys.ToList())
             {
                 var deviceManager = _deviceManagers[device];
@@ -476,10 +477,9 @@ namespace DeviceManagement
                                             // without notifying.
                                             if (!_devices.Contains(winDevice))
                                             {
+                                                mgr.Dispose();
                                                 return true;
                                             }
-
-                                            var unitId = mgr.GetUnitId();
 
                                             _logger.LogTrace($"SetTime {winDevice.Id}");
                                             mgr.SetLocalTime();
@@ -493,8 +493,9 @@ namespace DeviceManagement
                                                 // unit id.
                                                 try
                                                 {
-                                                    _logger.LogInformation($"Locked Garmin Mode Device got UnitId: {unitId}");
-                                                    NotifyLockedDeviceConnected(winDevice, unitId);
+                                                    var lockedUnitId = mgr.GetUnitId();
+                                                    _logger.LogInformation($"Locked Garmin Mode Device got UnitId: {lockedUnitId}");
+                                                    NotifyLockedDeviceConnected(winDevice, lockedUnitId);
                                                 }
                                                 catch
                                                 {
@@ -502,8 +503,12 @@ namespace DeviceManagement
                                                     NotifyLockedDeviceConnected(winDevice, null);
                                                 }
 
+                                                // A locked device is not handed on, so its manager is released here.
+                                                mgr.Dispose();
                                                 return true;
                                             }
+
+                                            var unitId = mgr.GetUnitId();
 
                                             // If device appears in the remount blacklist, notify that we are connected and skip remount
                                             // This condition does not apply if SpecialRemountMode is enabled
@@ -543,9 +548,9 @@ namespace DeviceManagement
                                 }
                                 catch (Exception ex)
                                 {
-                                    // The manager is disposed only on failure. On success it is
-                                    // kept and handed on through NotifyDeviceConnectedAsync, or
-                                    // the device remounts.
+                                    // On success the manager is kept and handed on through
+                                    // NotifyDeviceConnectedAsync; a device that is gone or locked
+                                    // releases it above.
                                     mgr.Dispose();
                                     _logger.LogError(ex, "Error handling GarminMode device connection event for " + winDevice.Id);
                                 }
@@ -783,7 +788,10 @@ namespace DeviceManagement
             {
                 // The blacklist entry and the subscription are both made before the eject, so the
                 // reconnect message cannot arrive first. Both are undone in finally on every path.
-                _remountBlacklist.Add(connectedMessage.UnitId);
+                using (await _lock.LockAsync())
+                {
+                    _remountBlacklist.Add(connectedMessage.UnitId);
+                }
                 _subscriptionService.Subscribe<DeviceConnectedMessage>(MyHandler);
                 if (await umsDeviceManagerWin.EjectAsync())
                 {
@@ -802,7 +810,10 @@ namespace DeviceManagement
             }
             finally
             {
-                _remountBlacklist.Remove(connectedMessage.UnitId);
+                using (await _lock.LockAsync())
+                {
+                    _remountBlacklist.Remove(connectedMessage.UnitId);
+                }
                 _subscriptionService.Unsubscribe<DeviceConnectedMessage>(MyHandler);
             }
 

@@ -14,6 +14,7 @@ namespace DeviceManagement.Mac
         private readonly Lazy<bool> _value;
 
         [DllImport(Constants.CoreFoundationLibrary)]
+        [return: MarshalAs(UnmanagedType.U1)]
         private static extern bool CFBooleanGetValue(CFObject cfBool);
 
         public CFBoolean()
@@ -43,6 +44,7 @@ namespace DeviceManagement.Mac
     internal abstract class CFDictionary : CFObject
     {
         [DllImport(Constants.CoreFoundationLibrary, CharSet = CharSet.Ansi)]
+        [return: MarshalAs(UnmanagedType.U1)]
         public static extern bool CFStringGetCString(CFString theString, StringBuilder buffer, long bufferSize, CFStringEncoding encoding);
 
         /// <summary>
@@ -163,6 +165,7 @@ namespace DeviceManagement.Mac
         private static extern nint CFStringGetLength(CFString theString);
 
         [DllImport(Constants.CoreFoundationLibrary)]
+        [return: MarshalAs(UnmanagedType.U1)]
         private static unsafe extern bool CFStringGetCString(CFString theString, byte* buffer, nint bufferSize, CFStringEncoding encoding);
 
         protected CFString(bool ownsHandle)

@@ -90,15 +90,17 @@ namespace DeviceManagement.Mtp
 
         public static async Task<MtpDeviceManager> TryCreateInstanceAsync(MtpDevice mtpDevice)
         {
+            PortableDeviceWrapper wrapper = null;
             try
             {
-                var wrapper = await PortableDeviceWrapper.CreateInstanceAsync(mtpDevice.PortableDeviceId);
+                wrapper = await PortableDeviceWrapper.CreateInstanceAsync(mtpDevice.PortableDeviceId);
 
                 // A device that cannot report its device file id is not supported, so null is
                 // returned rather than an exception.
                 var dorlerenDeviceXmlIdBytes = MtpCommand.ExecuteWithDataPhase(wrapper, OpCode.GetDorlerenDeviceXmlId);
                 if (dorlerenDeviceXmlIdBytes == null || dorlerenDeviceXmlIdBytes.Length == 0)
                 {
+                    wrapper.Dispose();
                     return null;
                 }
 
@@ -122,6 +124,7 @@ namespace DeviceManagement.Mtp
             }
             catch (Exception ex)
             {
+                wrapper?.Dispose();
                 Log.Error(ex, "MtpDeviceManager.TryCreateInstanceAsync Failed");
             }
 
@@ -346,10 +349,10 @@ namespace DeviceManagement.Mtp
             try
             {
                 var dto = DateTimeOffset.Now;
-                // Builds a signed hour and two-digit minute offset, for example +0530 or -0800,
-                // appended to the UTC time.
-                var tz = $"{dto.Offset.Hours:+00;-00}{dto.Offset.Minutes:D2}";
-                var systemTime = dto.UtcDateTime.ToString("yyyyMMddTHHmmss.f" + tz);
+                // Builds a signed hour and two-digit minute offset, for example +0530 or -0330,
+                // appended to the local time.
+                var tz = $"{dto.Offset.Hours:+00;-00}{Math.Abs(dto.Offset.Minutes):D2}";
+                var systemTime = dto.DateTime.ToString("yyyyMMddTHHmmss.f" + tz);
 
                 using (var values = new PortableDeviceValues())
                 {
@@ -749,10 +752,9 @@ namespace DeviceManagement.Mtp
                     if (node == null)
                     {
                         folder.Children.Remove(id);
-                        // An object whose properties cannot be read is dropped and enumeration of
-                        // this folder stops there, so later siblings are not returned in this
-                        // pass.
-                        yield break;
+                        // An object whose properties cannot be read is dropped, and enumeration
+                        // goes on with its later siblings.
+                        continue;
                     }
                     folder.Children[id] = node;
                 }

@@ -350,9 +350,9 @@ namespace DeviceManagement.Virtual
                         using var writeArchive = ZipFile.Open(_device.Path, ZipArchiveMode.Create);
                         foreach (ZipArchiveEntry entry in readArchive.Entries)
                         {
-                            // Skips the old copy so an overwrite leaves exactly one entry at this
-                            // path.
-                            if (entry.FullName == file.ArchivePath)
+                            // Skips the old copy, whose name may differ in case, so an overwrite
+                            // leaves exactly one entry at this path.
+                            if (entry.FullName == file.ArchivePath || entry.FullName == (existingFile as VirtualFile)?.ArchivePath)
                                 continue;
 
                             using Stream writeStream = writeArchive.CreateEntry(entry.FullName, CompressionLevel.NoCompression).Open();

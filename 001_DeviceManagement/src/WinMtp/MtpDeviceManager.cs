@@ -104,20 +104,23 @@ namespace DeviceManagement.WinMtp
 
         public static ErrorOr.ErrorOr<MtpDeviceManager> TryCreateInstance(WinDevice winDevice)
         {
+            PortableDevice portableDevice = null;
             try
             {
-                var portableDevice = new PortableDevice(winDevice);
+                portableDevice = new PortableDevice(winDevice);
 
                 // A locked device is rejected before the description file is requested. A failed
                 // lock check counts as unlocked.
                 if (GetDeviceLockedState(portableDevice))
                 {
+                    portableDevice.Dispose();
                     return ErrorOr.Error.Custom((int)MtpCreateInstanceError.LockedDevice, MtpCreateInstanceError.LockedDevice.ToString(), "Mtp device is pin locked. Can't access files");
                 }    
 
                 byte[] bytes = portableDevice.ExecuteWithDataPhase(OpCode.GetDorlerenDeviceXmlId);
                 if (bytes == null || bytes.Length == 0)
                 {
+                    portableDevice.Dispose();
                     return ErrorOr.Error.Custom((int)MtpCreateInstanceError.GdxmlFailure, MtpCreateInstanceError.GdxmlFailure.ToString(), "Failed to get gdxml from device");
                 }
 
@@ -138,6 +141,7 @@ namespace DeviceManagement.WinMtp
             }
             catch (Exception ex)
             {
+                portableDevice?.Dispose();
                 _logger.LogError(ex, $"{nameof(MtpDeviceManager)}.TryCreateInstanceAsync Failed");
                 return ErrorOr.Error.Custom((int)MtpCreateInstanceError.Generic, MtpCreateInstanceError.Generic.ToString(), "Failed to create MtpDeviceManager Instance");
             }
@@ -193,10 +197,10 @@ namespace DeviceManagement.WinMtp
         public async Task<Stream> OpenReadAsync(string path, StorageLocation storageLocation)
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 if (!RootFolders.TryGetValue(storageLocation, out MtpFolder rootFolder))
                 {
                     throw new MtpException($"StorageLocation {storageLocation} not found.");
@@ -234,10 +238,10 @@ namespace DeviceManagement.WinMtp
         public async Task<bool> FileExistsAsync(string path, StorageLocation storageLocation)
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 path = GetNormalizedPath(path);
                 return RootFolders.TryGetValue(storageLocation, out MtpFolder rootFolder) && GetChildNodeAtPath(path, rootFolder) is MtpFile;
             }
@@ -250,10 +254,10 @@ namespace DeviceManagement.WinMtp
         public async Task<bool> DirectoryExistsAsync(string path, StorageLocation storageLocation)
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 path = GetNormalizedPath(path);
                 return RootFolders.TryGetValue(storageLocation, out MtpFolder rootFolder) && GetChildNodeAtPath(path, rootFolder) is MtpFolder;
             }
@@ -266,10 +270,10 @@ namespace DeviceManagement.WinMtp
         public async Task<IEnumerable<string>> EnumerateFilesAsync(string path, bool recursive, StorageLocation storageLocation)
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 if (!RootFolders.TryGetValue(storageLocation, out MtpFolder rootFolder) ||
                     !(GetChildNodeAtPath(path, rootFolder) is MtpFolder folder))
                 {
@@ -292,10 +296,10 @@ namespace DeviceManagement.WinMtp
         public async Task<IEnumerable<string>> EnumerateDirectoriesAsync(string path, bool recursive, StorageLocation storageLocation)
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 if (!RootFolders.TryGetValue(storageLocation, out MtpFolder rootFolder) ||
                     !(GetChildNodeAtPath(path, rootFolder) is MtpFolder folder))
                 {
@@ -315,10 +319,10 @@ namespace DeviceManagement.WinMtp
         public async Task<ulong> GetFileSizeAsync(string path, StorageLocation storageLocation)
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 if (!RootFolders.TryGetValue(storageLocation, out MtpFolder rootFolder))
                 {
                     throw new MtpException($"StorageLocation {storageLocation} not found.");
@@ -341,10 +345,10 @@ namespace DeviceManagement.WinMtp
         public async Task<ulong> GetCapacityAsync(StorageLocation storageLocation)
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 if (RootFolders.TryGetValue(storageLocation, out MtpFolder rootFolder))
                 {
                     using (var collection = PortableDevice.Properties.GetValues(rootFolder, new PropertyKey[] { PropertyKey.WPD_STORAGE_CAPACITY }))
@@ -364,10 +368,10 @@ namespace DeviceManagement.WinMtp
         public async Task<ulong> GetFreeSpaceAsync(StorageLocation storageLocation)
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 if (RootFolders.TryGetValue(storageLocation, out MtpFolder rootFolder))
                 {
                     using (var collection = PortableDevice.Properties.GetValues(rootFolder, new PropertyKey[] { PropertyKey.WPD_STORAGE_FREE_SPACE_IN_BYTES }))
@@ -387,10 +391,10 @@ namespace DeviceManagement.WinMtp
         public async Task DeleteAsync(string path, StorageLocation storageLocation)
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 path = GetNormalizedPath(path);
                 Delete(path, storageLocation);
             }
@@ -403,20 +407,20 @@ namespace DeviceManagement.WinMtp
         public async Task SetTimeAsync()
         {
             await MtpSemaphore.WaitAsync();
-            ThrowIfDisposed();
 
             try
             {
+                ThrowIfDisposed();
                 // Clears the cached time zone data so that a zone or daylight-saving change since
                 // startup is picked up.
                 TimeZoneInfo.ClearCachedData();
                 var time = DateTimeOffset.Now;
-                // Formats the UTC offset as ±HHMM, for example +0530 or -0800. A negative offset
-                // with a nonzero minute part would print a negative minute value.
-                var offset = $"{time.Offset.Hours:+00;-00}{time.Offset.Minutes:D2}";
-                // The time string is built from the UTC clock value followed by the local offset
+                // Formats the UTC offset as ±HHMM, for example +0530 or -0330; the minute part
+                // carries no sign of its own.
+                var offset = $"{time.Offset.Hours:+00;-00}{Math.Abs(time.Offset.Minutes):D2}";
+                // The time string is built from the local clock value followed by its offset
                 // suffix.
-                var mtpDateTime = time.UtcDateTime.ToString("yyyyMMddTHHmmss.f" + offset);
+                var mtpDateTime = time.DateTime.ToString("yyyyMMddTHHmmss.f" + offset);
                 using (var values = new PortableDeviceValues())
                 {
                     values.SetStringValue(PropertyKey.WPD_DEVICE_DATETIME, mtpDateTime);
@@ -500,7 +504,7 @@ namespace DeviceManagement.WinMtp
                             // The event callbacks can come through too quickly; the OS isn't immediately ready to talk to the device
                             // Also - generally for MTP, we only call this when an SD card is first inserted.
                             // If there is more than one SD card inserted, we need a way determine the correct storage namespace
-                            if (_sdId == null || _sdId == eventArgs.GetName())
+                            if (_sdId == null || string.Equals(_sdId, eventArgs.GetName(), StringComparison.OrdinalIgnoreCase))
                             {
                                 RootFolders[StorageLocation.Sd] = new MtpFolder(objectId, string.Empty, string.Empty, objectId);
                                 // The semaphore is still held during this delay, so all other
@@ -775,11 +779,16 @@ namespace DeviceManagement.WinMtp
                     else
                     {
                         // The vendor delete operation is used for protected files on newer
-                        // versions. The response code is only logged, and the node is dropped from
-                        // the cache regardless of the result.
+                        // versions. A refused delete keeps the node and returns false, so the
+                        // caller does not write beside it.
                         using (var values = PortableDevice.ExecuteWithoutDataPhase(OpCode.DorlerenDeleteObject, node.Id))
                         {
                             ResponseCode responseCode = values.GetResponseCode();
+                            if (responseCode != ResponseCode.Ok)
+                            {
+                                _logger.LogInformation($"Failed to delete {node.Path}. ResponseCode: {responseCode}.");
+                                return false;
+                            }
                             parentFolder.Children.Remove(node.Id);
                             _logger.LogInformation($"Deleted {node.Path}. ResponseCode: {responseCode}.");
                         }
@@ -787,9 +796,14 @@ namespace DeviceManagement.WinMtp
                     }
                 }
 
-                // The standard delete result is also only logged. The cache entry is removed even
-                // when the device reports an error.
+                // The standard delete result is checked the same way; the cache entry is removed
+                // only once the device has deleted the object.
                 WpdErrorCode deleteCode = PortableDevice.Content.Delete(node);
+                if (deleteCode != WpdErrorCode.Ok)
+                {
+                    _logger.LogInformation($"Failed to delete {node.Path}. WpdResponse: {deleteCode}.");
+                    return false;
+                }
                 parentFolder.Children.Remove(node.Id);
                 _logger.LogInformation($"Deleted {node.Path}. WpdResponse: {deleteCode}.");
             }

@@ -7,8 +7,8 @@ using DeviceManagement.Mtp.Util;
 namespace DeviceManagement.Mtp.ComWrappers
 {
   /// <summary>
-  /// Adapts a WPD COM IStream to a .NET Stream. Position is unsupported, and Length is available
-  /// only when a length was supplied.
+  /// Adapts a WPD COM IStream to a .NET Stream. Position is unsupported, so the stream reports that
+  /// it cannot seek, and Length is available only when a length was supplied.
   /// </summary>
   internal class ComStream : Stream
   {
@@ -31,7 +31,7 @@ namespace DeviceManagement.Mtp.ComWrappers
 
     public override bool CanRead => true;
 
-    public override bool CanSeek => true;
+    public override bool CanSeek => false;
 
     public override bool CanWrite => true;
 
@@ -136,6 +136,7 @@ namespace DeviceManagement.Mtp.ComWrappers
     {
       // Guarded so that the COM object is released only once. Subscribers to Disposed are notified
       // once and then cleared.
+      Exception commitError = null;
       if (!_isDisposed) {
         _isDisposed = true;
         /*
@@ -146,8 +147,9 @@ namespace DeviceManagement.Mtp.ComWrappers
           try {
             Flush();
           }
-          catch {
-            // ignored
+          catch (Exception e) {
+            // Reported once the stream is released, so the caller learns the object was not written.
+            commitError = e;
           }
         }
 
@@ -157,6 +159,9 @@ namespace DeviceManagement.Mtp.ComWrappers
       }
 
       base.Dispose(disposing);
+      if (commitError != null) {
+        throw new IOException("The written object could not be committed to the device.", commitError);
+      }
     }
   }
 }

@@ -33,32 +33,35 @@ namespace DeviceManagement.Mtp.Extensions
     }
 
     /// <summary>
-    /// GetBufferValue writes a pointer to a buffer it allocates into the 8-byte slot. That slot is
-    /// zeroed first so that a failure leaves a null pointer rather than leftover memory. The
-    /// returned buffer is copied out and then released, followed by the slot. If GetBufferValue
-    /// throws, both allocations leak.
+    /// GetBufferValue writes a pointer to a buffer it allocates with the COM task allocator into
+    /// the 8-byte slot. That slot is zeroed first so that a failure leaves a null pointer rather
+    /// than leftover memory. The returned buffer is copied out and then released; the slot is
+    /// released on every path.
     /// </summary>
     public static byte[] GetTransferData(this PortableDeviceValues values)
     {
       const int BufferSize = 8;
       var intPtr = Marshal.AllocHGlobal(BufferSize);
 
-      for (int i = 0; i < BufferSize; i++) {
-        Marshal.WriteByte(intPtr, 0);
+      try {
+        for (int i = 0; i < BufferSize; i++) {
+          Marshal.WriteByte(intPtr, i, 0);
+        }
+
+        values.GetBufferValue(
+          PortableDevicePKeys.WPD_PROPERTY_TRANSFER_DATA,
+          intPtr,
+          out uint bufferSize);
+
+        var resultPtr = Marshal.ReadIntPtr(intPtr);
+        var bytes = new byte[bufferSize];
+        Marshal.Copy(resultPtr, bytes, 0, bytes.Length);
+        Marshal.FreeCoTaskMem(resultPtr);
+        return bytes;
       }
-
-      values.GetBufferValue(
-        PortableDevicePKeys.WPD_PROPERTY_TRANSFER_DATA,
-        intPtr,
-        out uint bufferSize);
-
-      var resultPtr = Marshal.ReadIntPtr(intPtr);
-      var bytes = new byte[bufferSize];
-      Marshal.Copy(resultPtr, bytes, 0, bytes.Length);
-      Marshal.FreeHGlobal(resultPtr);
-
-      Marshal.FreeHGlobal(intPtr);
-      return bytes;
+      finally {
+        Marshal.FreeHGlobal(intPtr);
+      }
     }
 
     public static Guid GetContentType(this PortableDeviceValues values)

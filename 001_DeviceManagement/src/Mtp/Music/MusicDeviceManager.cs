@@ -157,6 +157,8 @@ namespace DeviceManagement.Mtp.Music
 
         public async Task WriteMediaItemAsync(IMediaItem source, string localPath, string devicePath)
         {
+            // Waits for the initial sync, which would otherwise drop the record written below.
+            await _initialization;
             // Paths are normalised here so the cache id matches what the write callback and
             // existence checks produce.
             devicePath = GetNormalizedPath(devicePath);
@@ -198,12 +200,12 @@ namespace DeviceManagement.Mtp.Music
 
         public async Task DeleteMediaItemAsync(IMediaItem item)
         {
+            // The initial sync takes the semaphore itself, so it is awaited before the semaphore
+            // is taken here; the delete still can't race with it.
+            await _initialization;
             await MtpSemaphore.WaitAsync();
             try
             {
-                // The wait on initialisation happens inside the semaphore, so the delete can't
-                // race with the initial sync.
-                await _initialization;
                 Delete(item.Path, StorageLocation.Media);
                 var collection = _localDb.GetCollection<MediaItem>(_deviceId);
                 // The cache id is the item's path, so the device object and its cached record are
@@ -324,15 +326,23 @@ namespace DeviceManagement.Mtp.Music
 
                 // Construct paths for media folders hierarchy
                 var paths = new Dictionary<uint, string>() { [0] = string.Empty };
-                // Groups are processed in ascending parent handle order, so a parent's path exists
-                // before its children are built. This relies on parents having smaller handles
-                // than their children; otherwise the lookup throws.
-                foreach (var parent in folders.GroupBy(i => i.ParentHandle).OrderBy(i => i.Key))
+                var foldersByHandle = folders.ToDictionary(i => i.Handle);
+                // A parent's path is built before its children's, whatever the order of their
+                // handles, so a folder moved into a newer folder is found too.
+                string GetFolderPath(uint handle)
                 {
-                    foreach (var folder in parent)
+                    if (!paths.TryGetValue(handle, out var folderPath))
                     {
-                        paths[folder.Handle] = Path.Combine(paths[parent.Key], folder.Name);
+                        var folder = foldersByHandle[handle];
+                        folderPath = paths[handle] = Path.Combine(GetFolderPath(folder.ParentHandle), folder.Name);
                     }
+
+                    return folderPath;
+                }
+
+                foreach (var handle in foldersByHandle.Keys)
+                {
+                    GetFolderPath(handle);
                 }
 
                 // Retrieve all supported media file formats from storage
@@ -352,21 +362,21 @@ namespace DeviceManagement.Mtp.Music
                             {
                                 // StartsWith on lower-cased prefixes ending in a separator, so
                                 // "podcasts\" doesn't match "podcasts2\". Paths from the device
-                                // database are compared without being lower-cased.
-                                if (!string.IsNullOrEmpty(_podcastPath) && path.StartsWith(_podcastPath))
+                                // database are compared ignoring case.
+                                if (!string.IsNullOrEmpty(_podcastPath) && path.StartsWith(_podcastPath, StringComparison.OrdinalIgnoreCase))
                                 {
                                     cacheObjects.Add(new Podcast(obj, path));
                                 }
-                                else if (!string.IsNullOrEmpty(_audiobookPath) && path.StartsWith(_audiobookPath))
+                                else if (!string.IsNullOrEmpty(_audiobookPath) && path.StartsWith(_audiobookPath, StringComparison.OrdinalIgnoreCase))
                                 {
                                     cacheObjects.Add(new Audiobook(obj, path));
                                 }
-                                else if (_trackPath != null && path.StartsWith(_trackPath))
+                                else if (_trackPath != null && path.StartsWith(_trackPath, StringComparison.OrdinalIgnoreCase))
                                 {
                                     cacheObjects.Add(new Track(obj, path));
                                 }
                             }
-                            else if (playlistFormats.Contains(obj.Format) && _playlistPath != null && path.StartsWith(_playlistPath))
+                            else if (playlistFormats.Contains(obj.Format) && _playlistPath != null && path.StartsWith(_playlistPath, StringComparison.OrdinalIgnoreCase))
                             {
                                 cacheObjects.Add(new Playlist(obj, path));
                             }
@@ -375,6 +385,7 @@ namespace DeviceManagement.Mtp.Music
                 }
 
                 conn.Close();
+                File.Delete(filename);
                 return cacheObjects;
             }
         }
@@ -471,16 +482,27 @@ namespace DeviceManagement.Mtp.Music
 
                 var fileHandle = BitConverter.ToUInt32(data, 0);
                 var fileObject = new MtpFile(fileHandle, string.Empty, string.Empty, 0);
-                using (var res = Wrapper.Content.Transfer())
-                using (var inStream = res.OpenRead(fileObject))
-                using (var outStream = File.OpenWrite(filename))
+                try
                 {
-                    await inStream.CopyToAsync(outStream);
+                    using (var res = Wrapper.Content.Transfer())
+                    using (var inStream = res.OpenRead(fileObject))
+                    using (var outStream = File.OpenWrite(filename))
+                    {
+                        await inStream.CopyToAsync(outStream);
+                    }
+                }
+                catch
+                {
+                    File.Delete(filename);
+                    throw;
+                }
+                finally
+                {
+                    // The temporary object is deleted from the device whether or not the copy
+                    // succeeded. The local temp file is returned and deleted once it has been read.
+                    Wrapper.Content.Delete(fileObject);
                 }
 
-                // The temporary object is deleted from the device once it has been copied; the
-                // local temp file is kept and its path is returned.
-                Wrapper.Content.Delete(fileObject);
                 return filename;
             }
             finally

@@ -118,15 +118,16 @@ namespace DeviceManagement.WinMtp.ComWrappers
 
       protected override void Dispose(bool disposing)
       {
+         Exception commitError = null;
          if (!_isDisposed)
          {
             _isDisposed = true;
             // Commit before release so buffered writes reach the device; a failing commit is
-            // swallowed so disposal still completes.
+            // reported after disposal has completed.
             if (_isWriteStream)
             {
                try { Flush(); }
-               catch { }
+               catch (Exception e) { commitError = e; }
             }
             // Handlers run once, before the COM object is released.
             Disposed?.Invoke();
@@ -134,6 +135,10 @@ namespace DeviceManagement.WinMtp.ComWrappers
             Marshal.ReleaseComObject(_comStream);
          }
          base.Dispose(disposing);
+         if (commitError != null)
+         {
+            throw new IOException("The written object could not be committed to the device.", commitError);
+         }
       }
    }
 }

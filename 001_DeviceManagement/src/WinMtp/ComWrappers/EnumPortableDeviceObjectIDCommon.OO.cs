@@ -20,7 +20,10 @@ namespace DeviceManagement.WinMtp.ComWrappers
 
         public void Dispose()
         {
-            Marshal.ReleaseComObject(_ids);
+            if (_ids != null)
+            {
+                Marshal.ReleaseComObject(_ids);
+            }
             _ids = null;
         }
 

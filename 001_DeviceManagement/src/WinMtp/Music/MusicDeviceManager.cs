@@ -142,6 +142,8 @@ namespace DeviceManagement.WinMtp.Music
 
         public async Task WriteMediaItemAsync(IMediaItem source, string localPath, string devicePath)
         {
+            // Waits for the cache rebuild, which would otherwise drop the entry written below.
+            await _initialization;
             devicePath = GetNormalizedPath(devicePath);
             using var inStream = File.OpenRead(localPath);
             // The callback runs with the new object's handle and its parent folder. The cache
@@ -178,12 +180,12 @@ namespace DeviceManagement.WinMtp.Music
 
         public async Task DeleteMediaItemAsync(IMediaItem item)
         {
+            // Initialization takes the semaphore itself, so it is awaited before the semaphore is
+            // taken here.
+            await _initialization;
             await MtpSemaphore.WaitAsync();
             try
             {
-                // Initialization is awaited while the semaphore is held. This is safe only because
-                // Initialize releases the semaphore it takes inside PopulateMediaItemMetadata.
-                await _initialization;
                 Delete(item.Path, StorageLocation.Media);
                 // The item is removed from the cache only after the device delete returned without
                 // throwing. A failure on the device keeps the cache entry.
@@ -308,15 +310,15 @@ namespace DeviceManagement.WinMtp.Music
             var trackPath = GetDataTypePath("MEDIA_TRACK");
             var playlistPath = GetDataTypePath("MEDIA_PLAYLIST");
             var (audioFormats, playlistFormats) = await GetSupportedObjectFormats();
-            foreach (var parent in deviceFilesystem.Where(i => i.Format == ObjectFormat.Folder && i.StorageId == mediaFolder.StorageId).GroupBy(i => i.ParentHandle).OrderBy(i => i.Key))
+            var folders = deviceFilesystem.Where(i => i.Format == ObjectFormat.Folder && i.StorageId == mediaFolder.StorageId).ToDictionary(i => i.Handle);
+            // A folder's path is built from its parent's, which is built first whatever the order
+            // of their handles, so a folder moved under a newer one is found too.
+            string GetFolderPath(uint handle) => deviceFolders.TryGetValue(handle, out var path)
+                ? path
+                : deviceFolders[handle] = Path.Combine(GetFolderPath(folders[handle].ParentHandle), folders[handle].Name);
+            foreach (var handle in folders.Keys)
             {
-                foreach (var folder in parent)
-                {
-                    // Parents are visited in ascending handle order, so a folder's path is only
-                    // found if its parent's handle is lower than its own or is 0, the root.
-                    // Otherwise the indexer throws KeyNotFoundException.
-                    deviceFolders[folder.Handle] = Path.Combine(deviceFolders[parent.Key], folder.Name);
-                }
+                GetFolderPath(handle);
             }
 
             foreach (var file in deviceFilesystem.Where(i => i.Format != ObjectFormat.Folder && i.StorageId == mediaFolder.StorageId))
@@ -514,6 +516,11 @@ namespace DeviceManagement.WinMtp.Music
                 }
 
                 PortableDevice.Content.Delete(fileId);
+            }
+            catch
+            {
+                File.Delete(filename);
+                throw;
             }
             finally
             {
