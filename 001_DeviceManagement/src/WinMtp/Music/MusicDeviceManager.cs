@@ -313,9 +313,17 @@ namespace DeviceManagement.WinMtp.Music
             var folders = deviceFilesystem.Where(i => i.Format == ObjectFormat.Folder && i.StorageId == mediaFolder.StorageId).ToDictionary(i => i.Handle);
             // A folder's path is built from its parent's, which is built first whatever the order
             // of their handles, so a folder moved under a newer one is found too.
-            string GetFolderPath(uint handle) => deviceFolders.TryGetValue(handle, out var path)
-                ? path
-                : deviceFolders[handle] = Path.Combine(GetFolderPath(folders[handle].ParentHandle), folders[handle].Name);
+            string GetFolderPath(uint handle)
+            {
+                if (!deviceFolders.TryGetValue(handle, out var folderPath))
+                {
+                    var folder = folders[handle];
+                    folderPath = deviceFolders[handle] = Path.Combine(GetFolderPath(folder.ParentHandle), folder.Name);
+                }
+
+                return folderPath;
+            }
+
             foreach (var handle in folders.Keys)
             {
                 GetFolderPath(handle);
