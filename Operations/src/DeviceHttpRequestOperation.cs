@@ -183,9 +183,7 @@ namespace Operations
                 return false;
             }
 
-            bool inputFileExists =
-                await deviceManager.FileExistsAsync(deviceInputPath);
-            return inputFileExists;
+            return await deviceManager.FileExistsAsync(deviceInputPath);
         }
 
         private static string GetDataTypePath(
