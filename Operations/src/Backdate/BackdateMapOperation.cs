@@ -194,9 +194,7 @@ namespace Operations.Backdate
                             Path.Combine(PathUtils.GetAppDataPath(), "maps", foregroundBinaryOption.Md5),
                             _progress.GetProgressReporter(fileSize, _downloadContext));
 
-                        var fileName = content.FileName;
-
-                        downloadableList.Add((downloadable, fileName));
+                        downloadableList.Add((downloadable, content.FileName));
                     }
                 }
 

@@ -183,8 +183,7 @@ public class MarineBulkSoftwareUpdateOperation : Operation
 
         // The file is named after its MD5, so different packages never overwrite each other's
         // download.
-        var downloadDestination = Path.Combine(localApplicationData, "Dorleren", programName, "software", "marine-bulk",
+        return Path.Combine(localApplicationData, "Dorleren", programName, "software", "marine-bulk",
             deliverable.Md5);
-        return downloadDestination;
     }
 }

@@ -72,7 +72,7 @@ public class MarineChartSubscriptionUpdateOperation : Operation, IDisposable
         _dbContext = new MarineChartManifestDbContext(options);
         _dbContext.Database.EnsureCreated();
         // Set SQLite journal mode to delete, so we don't error out when deleting the database file.
-        var rows = _dbContext.Database.ExecuteSqlRaw("PRAGMA journal_mode=delete;");
+        _dbContext.Database.ExecuteSqlRaw("PRAGMA journal_mode=delete;");
     }
 
     public override OperationProgress GetProgress()

@@ -80,8 +80,7 @@ namespace Operations.Sync
 
                             if (await deviceManager.FileExistsAsync(path))
                             {
-                                byte[] bytes = await deviceManager.ReadBytes(path);
-                                data[path] = bytes;
+                                data[path] = await deviceManager.ReadBytes(path);
                             }
                         }
                         else if (!string.IsNullOrWhiteSpace(expectedSource.FileExtension))
@@ -92,8 +91,7 @@ namespace Operations.Sync
                             {
                                 if (CompareFileExtensions(Path.GetExtension(file), expectedSource.FileExtension))
                                 {
-                                    byte[] bytes = await deviceManager.ReadBytes(file);
-                                    data[file] = bytes;
+                                    data[file] = await deviceManager.ReadBytes(file);
                                 }
                             }
                         }
@@ -112,8 +110,7 @@ namespace Operations.Sync
 
                             if (await deviceManager.FileExistsAsync(path))
                             {
-                                byte[] bytes = await deviceManager.ReadBytes(path);
-                                data[path] = bytes;
+                                data[path] = await deviceManager.ReadBytes(path);
                             }
                         }
                         else
@@ -122,8 +119,7 @@ namespace Operations.Sync
                             {
                                 if (CompareFileExtensions(Path.GetExtension(file), dtFile.Location.FileExtension))
                                 {
-                                    byte[] bytes = await deviceManager.ReadBytes(file);
-                                    data[file] = bytes;
+                                    data[file] = await deviceManager.ReadBytes(file);
                                 }
                             }
                         }
