@@ -147,11 +147,11 @@ namespace Operations.Diagnostics
                 // Cutting at four characters before the end of logsPath keeps the trailing "Logs"
                 // folder as the entry root. For example, "...\Dorleren\Logs\a\b.log" becomes
                 // "Logs\a\b.log".
-                var dir = path.Remove(0, logsPath.Length - 4);
+                var entryPath = path.Remove(0, logsPath.Length - 4);
 
                 try
                 {
-                    var entry = zip.CreateEntry(dir);
+                    var entry = zip.CreateEntry(entryPath);
 
                     using (var entryStream = entry.Open())
                     using (var inStream = _fileSystem.File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -176,8 +176,8 @@ namespace Operations.Diagnostics
             {
                 try
                 {
-                    var dir = $"InstallerLogs/{Path.GetFileName(path)}";
-                    var entry = zip.CreateEntry(dir);
+                    var entryPath = $"InstallerLogs/{Path.GetFileName(path)}";
+                    var entry = zip.CreateEntry(entryPath);
 
                     using (var entryStream = entry.Open())
                     using (var inStream = _fileSystem.File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

@@ -563,10 +563,10 @@ public class MarineChartSubscriptionUpdateOperation : Operation, IDisposable
     private static string GetChartDestination(string md5)
     {
         var friendlyProductName = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName);
-        var commonAppDataPath = Environment.GetFolderPath(
+        var localAppDataPath = Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData
         );
-        return Path.Combine(commonAppDataPath, "Dorleren", friendlyProductName, "charts", md5);
+        return Path.Combine(localAppDataPath, "Dorleren", friendlyProductName, "charts", md5);
     }
 
     private bool IsWithinDirectory(string baseDirectory, string path)
