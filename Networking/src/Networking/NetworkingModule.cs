@@ -21,23 +21,23 @@ public class NetworkingModule : Module
     private const string DefaultBaseUrl = "https://download.dorleren.example/";
 
     private readonly Guid _installationId;
-    private readonly Guid _requestId;
+    private readonly Guid _launchId;
     private readonly Version _appVersion;
     private readonly Uri _baseUrl;
 
-    private NetworkingModule(Guid installationId, Guid requestId, Version appVersion, Uri baseUrl)
+    private NetworkingModule(Guid installationId, Guid launchId, Version appVersion, Uri baseUrl)
     {
         _installationId = installationId;
-        _requestId = requestId;
+        _launchId = launchId;
         _appVersion = appVersion;
         _baseUrl = baseUrl;
     }
 
-    public static Task<NetworkingModule> GetInstance(Guid installationId, Guid requestId, string appName,
+    public static Task<NetworkingModule> GetInstance(Guid installationId, Guid launchId, string appName,
         Version appVersion, string productName)
     {
         var baseUrl = new Uri(Environment.GetEnvironmentVariable(BaseUrlVariable) ?? DefaultBaseUrl);
-        return Task.FromResult(new NetworkingModule(installationId, requestId, appVersion, baseUrl));
+        return Task.FromResult(new NetworkingModule(installationId, launchId, appVersion, baseUrl));
     }
 
     protected override void Load(ContainerBuilder builder)
@@ -52,7 +52,7 @@ public class NetworkingModule : Module
             .As(typeof(ILogger<>))
             .SingleInstance();
 
-        builder.Register(_ => new TelemetryClient(_installationId, _requestId, _appVersion.ToString(), null))
+        builder.Register(_ => new TelemetryClient(_installationId, _launchId, _appVersion.ToString(), null))
             .As<IAnalyticsProvider>()
             .SingleInstance();
 
