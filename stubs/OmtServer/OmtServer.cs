@@ -135,6 +135,7 @@ public sealed class OmtServer : IDisposable
             var latest = Directory.GetDirectories(partFolder)
                 .Select(folder => (Folder: folder, Version: Version.TryParse(Path.GetFileName(folder), out var v) ? v : null, Files: Directory.GetFiles(folder)))
                 .Where(i => i.Version != null && i.Version.Build < 0 && i.Files.Length == 1)
+                .DefaultIfEmpty()
                 .MaxBy(i => i.Version);
             if (latest.Folder == null)
             {
