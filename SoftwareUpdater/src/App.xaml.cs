@@ -38,10 +38,10 @@ namespace SoftwareUpdater
 
         protected override async void OnStartup(StartupEventArgs e)
         {
-            var version = SemanticVersion.Parse("1.6.0+7927883");
+            var version = SemanticVersion.Parse(AppVersion.Value);
             var splashScreen = new SplashWindow
             {
-                StatusMessage = "Version 1.6.0+7927883",
+                StatusMessage = "Version " + AppVersion.Value,
             };
             splashScreen.Show();
 
@@ -55,7 +55,7 @@ namespace SoftwareUpdater
             var sessionId = Guid.NewGuid();
             Log.Information($"Installation: {settings.InstallationGuid} Session: {sessionId}");
 
-            var analytics = new TelemetryClient(settings.InstallationGuid, sessionId, "1.6.0+7927883", AppInsightsKey);
+            var analytics = new TelemetryClient(settings.InstallationGuid, sessionId, AppVersion.Value, AppInsightsKey);
             AnalyticsApi.Analytics.Initialize(analytics);
 
             AnalyticsApi.Analytics.TrackEvent(
@@ -121,7 +121,7 @@ namespace SoftwareUpdater
             builder.RegisterType<MainWindowViewModel>().SingleInstance();
             builder.RegisterType<MainWindow>().AsSelf().As<IWindowEventProvider>().SingleInstance();
 
-            var appMetaData = new ApplicationMetadata("1.6.0+7927883");
+            var appMetaData = new ApplicationMetadata(AppVersion.Value);
             builder.RegisterInstance(appMetaData).As<IApplicationMetadata>();
 
             var container = builder.Build();
