@@ -170,12 +170,12 @@ namespace SoftwareUpdater
                 using (var mgr = new UpdateManager(updateUrl.AbsoluteUri))
                 {
                     Log.Information("Checking for updates at "+updateUrl.AbsoluteUri);
-                    var i = await mgr.CheckForUpdate();
+                    var updateInfo = await mgr.CheckForUpdate();
                     
-                    if (i.LatestLocalReleaseEntry.SHA1 != i.FutureReleaseEntry.SHA1)
+                    if (updateInfo.LatestLocalReleaseEntry.SHA1 != updateInfo.FutureReleaseEntry.SHA1)
                     {
-                        Log.Information($"Updating to {i.FutureReleaseEntry.Version}");
-                        splashScreen.StatusMessage = $"Updating to {i.FutureReleaseEntry.Version}";
+                        Log.Information($"Updating to {updateInfo.FutureReleaseEntry.Version}");
+                        splashScreen.StatusMessage = $"Updating to {updateInfo.FutureReleaseEntry.Version}";
                         release = await mgr.UpdateApp(splashScreen.Progress);
 
                         splashScreen.Progress(100);
