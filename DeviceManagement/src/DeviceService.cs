@@ -296,7 +296,7 @@ namespace DeviceManagement
                         {
                             // A flash drive containing the device XML file is handled as a device.
                             // Otherwise it is exposed only as a volume.
-                            if (System.IO.File.Exists(System.IO.Path.Combine((umsDevice as UmsDevice).Volume, Constants.GarminDeviceXmlPath)))
+                            if (System.IO.File.Exists(System.IO.Path.Combine(umsDevice.Volume, Constants.GarminDeviceXmlPath)))
                             {
                                 await NotifyDeviceConnectedAsync(umsDevice, new UmsDeviceManagerWin(umsDevice));
                             }
@@ -618,9 +618,9 @@ namespace DeviceManagement
 
                         // For an SD card on a UMS device, the parent manager is told the card is
                         // gone.
-                        if (volumeManager.ParentDevice is UmsDevice && _deviceManagers.TryGetValue(volumeManager.ParentDevice, out var umsDevice))
+                        if (volumeManager.ParentDevice is UmsDevice && _deviceManagers.TryGetValue(volumeManager.ParentDevice, out var parentDeviceManager))
                         {
-                            (umsDevice as UmsDeviceManager)?.SdCardDisconnected(device);
+                            (parentDeviceManager as UmsDeviceManager)?.SdCardDisconnected(device);
                         }
                     }
 
@@ -773,14 +773,14 @@ namespace DeviceManagement
             // Waits until the device reconnects under the same unit id in another mode. Because
             // that unit id is in the remount blacklist meanwhile, the GarminMode path registers it
             // and does not remount it back.
-            var _tcs = new TaskCompletionSource<IGarminModeDeviceManager>();
+            var tcs = new TaskCompletionSource<IGarminModeDeviceManager>();
             void MyHandler(DeviceConnectedMessage msg)
             {
                 if (msg.UnitId == connectedMessage.UnitId)
                 {
                     // The result is null if the new manager is not an IGarminModeDeviceManager.
                     // The callers treat that as failure.
-                    _tcs.TrySetResult(GetManager(msg.Device) as IGarminModeDeviceManager);
+                    tcs.TrySetResult(GetManager(msg.Device) as IGarminModeDeviceManager);
                 }
             }
             
@@ -798,9 +798,9 @@ namespace DeviceManagement
                     // If no matching reconnect arrives within one minute, the task is cancelled.
                     // The exception is caught below and null is returned.
                     using (var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
-                    using (var _ = timeoutCts.Token.Register(() => _tcs.TrySetCanceled()))
+                    using (var _ = timeoutCts.Token.Register(() => tcs.TrySetCanceled()))
                     {
-                        return await _tcs.Task;
+                        return await tcs.Task;
                     }
                 }
             }
