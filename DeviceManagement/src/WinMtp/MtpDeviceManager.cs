@@ -424,7 +424,7 @@ namespace DeviceManagement.WinMtp
                 using (var values = new PortableDeviceValues())
                 {
                     values.SetStringValue(PropertyKey.WPD_DEVICE_DATETIME, mtpDateTime);
-                    using (var values2 = PortableDevice.Properties.SetValues("DEVICE", values.Values))
+                    using (var results = PortableDevice.Properties.SetValues("DEVICE", values.Values))
                     {
                         return;
                     }
@@ -687,12 +687,12 @@ namespace DeviceManagement.WinMtp
             {
                 var result = GuidMatchStatus.Unsupported;
                 // The GUID is sent as four 32-bit parameters followed by the option as the fifth.
-                var s = dorlerenGuid.ConvertTo4ByteChunkArray();
-                var guid = new object[5];
-                Array.Copy(s, guid, 4);
-                guid[4] = (uint)option;
+                var guidChunks = dorlerenGuid.ConvertTo4ByteChunkArray();
+                var parameters = new object[5];
+                Array.Copy(guidChunks, parameters, 4);
+                parameters[4] = (uint)option;
 
-                using (var values = PortableDevice.ExecuteWithoutDataPhase(OpCode.DorlerenGuidExchange, guid))
+                using (var values = PortableDevice.ExecuteWithoutDataPhase(OpCode.DorlerenGuidExchange, parameters))
                 using (var resultArray = values.GetIPortableDevicePropVariantCollectionValue(PropertyKey.WPD_PROPERTY_RESPONSE_PARAMS))
                 {
                     ResponseCode responseCode = values.GetResponseCode();
@@ -710,8 +710,8 @@ namespace DeviceManagement.WinMtp
                     // when they succeed.
                     if (option == GuidExchangeOption.GetGuidMatchStatus)
                     {
-                        uint dwVal = resultArray.Get<uint>(0U);
-                        switch (dwVal)
+                        uint statusCode = resultArray.Get<uint>(0U);
+                        switch (statusCode)
                         {
                             case 0:
                                 result = GuidMatchStatus.Unset;
@@ -986,8 +986,8 @@ namespace DeviceManagement.WinMtp
             // For a storage root (Id equals StorageId) the object handle sent is uint.MaxValue,
             // which stands for the storage's top level. Any other folder sends its own Id as the
             // parent handle.
-            uint storageObjectId = folder.Id == folder.StorageId ? uint.MaxValue : folder.Id;
-            byte[] bytes = PortableDevice.ExecuteWithDataPhase(OpCode.GetObjectIds, folder.StorageId, storageObjectId);
+            uint parentHandle = folder.Id == folder.StorageId ? uint.MaxValue : folder.Id;
+            byte[] bytes = PortableDevice.ExecuteWithDataPhase(OpCode.GetObjectIds, folder.StorageId, parentHandle);
             if (bytes != null && bytes.Length > 0)
             {
                 foreach (uint element in GetUnsignedIntegers(bytes))
