@@ -137,7 +137,7 @@ namespace DeviceManagement.WinMtp
                 // subclass.
                 return !String.IsNullOrWhiteSpace(xmlDevice.Extensions?.MediaStorageDescription)
                     ? new MusicDeviceManager(portableDevice, winDevice, xmlDevice, gdxmlFileHandle)
-                    : (MtpDeviceManager)new MtpDeviceManager(portableDevice, winDevice, xmlDevice, gdxmlFileHandle);
+                    : new MtpDeviceManager(portableDevice, winDevice, xmlDevice, gdxmlFileHandle);
             }
             catch (Exception ex)
             {
@@ -1066,27 +1066,27 @@ namespace DeviceManagement.WinMtp
           
             try
             {
-                _logger.LogInformation($"{"MTP PinLock - Sending code for Locked Device"}");
+                _logger.LogInformation("MTP PinLock - Sending code for Locked Device");
                 byte[] bytes = portableDevice.ExecuteWithDataPhase(OpCode.DorlerenPinLockedDevice);
                 if (bytes != null)
                 {
-                    _logger.LogInformation($"{"MTP PinLock - Response Byte Array: " + BitConverter.ToString(bytes)}");
+                    _logger.LogInformation("MTP PinLock - Response Byte Array: " + BitConverter.ToString(bytes));
                     string result = Encoding.UTF8.GetString(bytes);
                     // Strips every character outside printable ASCII, such as padding or
                     // terminators, before comparing the result with "true".
                     result = Regex.Replace(result, @"[^\u0020-\u007E]", string.Empty);
-                    _logger.LogInformation($"{"MTP PinLock - Response Result Parsed String: " + result}");
+                    _logger.LogInformation("MTP PinLock - Response Result Parsed String: " + result);
                    
 
                     if (result.Equals("true", StringComparison.OrdinalIgnoreCase))
                     {
-                        _logger.LogInformation($"{"MTP PinLock - Device is Locked"}");
+                        _logger.LogInformation("MTP PinLock - Device is Locked");
                         return true;
                     }
                 }
                 else
                 {
-                    _logger.LogWarning($"{"MTP PinLock - Response byte array was Null"}");
+                    _logger.LogWarning("MTP PinLock - Response byte array was Null");
                 }
             }
             catch
@@ -1095,7 +1095,7 @@ namespace DeviceManagement.WinMtp
                 return false;
             }
 
-            _logger.LogInformation($"{"MTP Device is NOT Locked"}");
+            _logger.LogInformation("MTP Device is NOT Locked");
             return false;
         }
 
