@@ -568,11 +568,11 @@ namespace DeviceManagement.WinMtp.Music
 
         private string GetDataTypePath(string dataTypeName)
         {
-            var path = XmlDevice.MassStorageMode.DataTypes.TryGetValue(dataTypeName, out var dataType);
+            var found = XmlDevice.MassStorageMode.DataTypes.TryGetValue(dataTypeName, out var dataType);
             // Only the first file location of the data type is used, with its separators
             // converted, so prefix checks work against Path.Combine output. A missing data type
             // gives null, and that category is skipped.
-            return path ? dataType.Files.FirstOrDefault()?.Location.Path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar) : null;
+            return found ? dataType.Files.FirstOrDefault()?.Location.Path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar) : null;
         }
 
         private static LiteDatabase OpenLiteDatabase(string path)
