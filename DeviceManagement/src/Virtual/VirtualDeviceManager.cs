@@ -385,8 +385,8 @@ namespace DeviceManagement.Virtual
                         File.Delete(tmpPath); // Always remove the temporary file
                     }
                 });
-                // Disposal order inside the wrapper is not shown here; the flush needs the file
-                // stream closed so the temp file can be read in full.
+                // The wrapper disposes the file stream before the flush, so the temp file is read
+                // in full.
                 return new DisposeStreamWrapper(fileStream, flushToArchiveDisposable, releaser);
             }
             catch
