@@ -137,8 +137,8 @@ namespace DeviceManagement {
 			try {
 				using (var searcher = new ManagementObjectSearcher(
 					"SELECT DeviceID, DriveLetter FROM Win32_Volume WHERE DriveType = 2")) {
-					using (var dic = searcher.Get()) {
-						foreach (ManagementBaseObject mo in dic) {
+					using (var results = searcher.Get()) {
+						foreach (ManagementBaseObject mo in results) {
 							// DateTime.MinValue marks these devices as found at startup, not seen
 							// arriving, so they keep a different mount time from live arrivals.
 							HandleDeviceConnected(_umsInterrogator, mo, DateTime.MinValue);
@@ -153,8 +153,8 @@ namespace DeviceManagement {
 			try {
 				using (var searcher = new ManagementObjectSearcher(
 					$"SELECT DeviceID FROM Win32_PnPEntity WHERE Service = '{_pnpService}'")) {
-					using (var dic = searcher.Get()) {
-						foreach (ManagementBaseObject mo in dic) {
+					using (var results = searcher.Get()) {
+						foreach (ManagementBaseObject mo in results) {
 							HandleDeviceConnected(_mtpInterrogator, mo, DateTime.MinValue);
 						}
 					}

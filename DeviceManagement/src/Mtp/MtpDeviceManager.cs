@@ -641,17 +641,17 @@ namespace DeviceManagement.Mtp
         {
             try
             {
-                using (var oldValues = new PortableDeviceValues())
+                using (var propertyValues = new PortableDeviceValues())
                 {
                     // The rename is done by setting the original file name property through a raw
                     // property-set command, and counts only if re-reading the object shows the new
                     // name.
-                    oldValues.SetStringValue(PortableDevicePKeys.WPD_OBJECT_ORIGINAL_FILE_NAME, newName);
+                    propertyValues.SetStringValue(PortableDevicePKeys.WPD_OBJECT_ORIGINAL_FILE_NAME, newName);
                     using (var values = new PortableDeviceValues())
                     {
                         values.SetCommand(PortableDevicePKeys.WPD_COMMAND_OBJECT_PROPERTIES_SET);
                         values.SetStringValue(PortableDevicePKeys.WPD_PROPERTY_OBJECT_PROPERTIES_OBJECT_ID, node.GetStringId());
-                        values.SetIPortableDeviceValuesValue(PortableDevicePKeys.WPD_PROPERTY_OBJECT_PROPERTIES_PROPERTY_VALUES, oldValues);
+                        values.SetIPortableDeviceValuesValue(PortableDevicePKeys.WPD_PROPERTY_OBJECT_PROPERTIES_PROPERTY_VALUES, propertyValues);
 
                         using (Wrapper.Device.SendCommand(values))
                         {
