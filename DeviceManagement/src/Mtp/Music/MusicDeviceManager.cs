@@ -353,32 +353,32 @@ namespace DeviceManagement.Mtp.Music
                     {
                         while (reader.Read())
                         {
-                            var obj = new MtpDeviceCacheObject(reader);
+                            var deviceObject = new MtpDeviceCacheObject(reader);
                             // Files under a parent that is not a known folder make this lookup
                             // throw.
-                            var path = Path.Combine(paths[obj.ParentHandle], obj.Name);
+                            var path = Path.Combine(paths[deviceObject.ParentHandle], deviceObject.Name);
 
-                            if (audioFormats.Contains(obj.Format))
+                            if (audioFormats.Contains(deviceObject.Format))
                             {
                                 // StartsWith on lower-cased prefixes ending in a separator, so
                                 // "podcasts\" doesn't match "podcasts2\". Paths from the device
                                 // database are compared ignoring case.
                                 if (!string.IsNullOrEmpty(_podcastPath) && path.StartsWith(_podcastPath, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    cacheObjects.Add(new Podcast(obj, path));
+                                    cacheObjects.Add(new Podcast(deviceObject, path));
                                 }
                                 else if (!string.IsNullOrEmpty(_audiobookPath) && path.StartsWith(_audiobookPath, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    cacheObjects.Add(new Audiobook(obj, path));
+                                    cacheObjects.Add(new Audiobook(deviceObject, path));
                                 }
                                 else if (_trackPath != null && path.StartsWith(_trackPath, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    cacheObjects.Add(new Track(obj, path));
+                                    cacheObjects.Add(new Track(deviceObject, path));
                                 }
                             }
-                            else if (playlistFormats.Contains(obj.Format) && _playlistPath != null && path.StartsWith(_playlistPath, StringComparison.OrdinalIgnoreCase))
+                            else if (playlistFormats.Contains(deviceObject.Format) && _playlistPath != null && path.StartsWith(_playlistPath, StringComparison.OrdinalIgnoreCase))
                             {
-                                cacheObjects.Add(new Playlist(obj, path));
+                                cacheObjects.Add(new Playlist(deviceObject, path));
                             }
                         }
                     }
@@ -412,7 +412,7 @@ namespace DeviceManagement.Mtp.Music
 
                         using (var values = Wrapper.Properties.GetValues(item.Handle))
                         {
-                            item.Size = (ulong?)values.GetObjectSize();
+                            item.Size = values.GetObjectSize();
                             item.Title = values.GetName();
                             item.Duration = values.GetDuration();
 
