@@ -37,8 +37,7 @@ namespace DeviceManagement.Mtp.Extensions
         uint size = resourceAttributes.GetUnsignedIntegerValue(
           PortableDevicePKeys.WPD_RESOURCE_ATTRIBUTE_TOTAL_SIZE);
 
-        var comStream = new ComStream(resources.GetStream(stringId, resource), length: size);
-        return comStream;
+        return new ComStream(resources.GetStream(stringId, resource), length: size);
       }
     }
   }

@@ -41,26 +41,26 @@ namespace DeviceManagement.Mtp.Extensions
     public static byte[] GetTransferData(this PortableDeviceValues values)
     {
       const int BufferSize = 8;
-      var intPtr = Marshal.AllocHGlobal(BufferSize);
+      var slot = Marshal.AllocHGlobal(BufferSize);
 
       try {
         for (int i = 0; i < BufferSize; i++) {
-          Marshal.WriteByte(intPtr, i, 0);
+          Marshal.WriteByte(slot, i, 0);
         }
 
         values.GetBufferValue(
           PortableDevicePKeys.WPD_PROPERTY_TRANSFER_DATA,
-          intPtr,
+          slot,
           out uint bufferSize);
 
-        var resultPtr = Marshal.ReadIntPtr(intPtr);
+        var resultPtr = Marshal.ReadIntPtr(slot);
         var bytes = new byte[bufferSize];
         Marshal.Copy(resultPtr, bytes, 0, bytes.Length);
         Marshal.FreeCoTaskMem(resultPtr);
         return bytes;
       }
       finally {
-        Marshal.FreeHGlobal(intPtr);
+        Marshal.FreeHGlobal(slot);
       }
     }
 
