@@ -704,13 +704,13 @@ namespace DeviceManagement.Ant
             string name,
             IEnumerable<KeyValuePair<string, string>> extensions)
         {
-            var workoutLimits = new XElement(extXmlns + name);
+            var limitsElement = new XElement(extXmlns + name);
             foreach (var item in extensions)
             {
-                workoutLimits.Add(new XElement(extXmlns + item.Key, item.Value));
+                limitsElement.Add(new XElement(extXmlns + item.Key, item.Value));
             }
 
-            return workoutLimits;
+            return limitsElement;
         }
 
         private class SettingsMenuGroup
